@@ -42,7 +42,6 @@ namespace BepInEx
 
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
-
     }
 }
 
