@@ -2,6 +2,7 @@
 // exploration, built as plain UI with the fields the game has, under the same names and access.
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -124,8 +125,7 @@ public class Minimap : MonoBehaviour
             RectTransform frame = Fill("selected" + fields[i], row.transform);
             frame.pivot = new Vector2(0.5f, 0.5f);
             frame.sizeDelta = new Vector2(8f, 8f);
-            typeof(Minimap).GetField("m_selected" + fields[i], System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(this, frame.gameObject.AddComponent<Image>());
+            typeof(Minimap).GetField("m_selected" + fields[i], BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, frame.gameObject.AddComponent<Image>());
         }
         SelectIcon(PinType.Icon0);
 
