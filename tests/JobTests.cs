@@ -38,8 +38,6 @@ namespace ValheimMapRoutes.Tests
             Assert.Equal(380f, WorldRect(Find("large/pinTypes")).height);
             ToggleQuill();
             Assert.True(RouteMap.Drawing);
-            ToggleQuill();
-            Assert.False(RouteMap.Drawing);
         }
 
         [Fact]

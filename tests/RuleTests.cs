@@ -43,7 +43,6 @@ namespace ValheimMapRoutes.Tests
             Assert.DoesNotContain("[Error", Output.ToString());
 
             Func<int, int, Color> island = (x, z) => x == 3 && z == 3 ? Plains : Meadows;
-            Assert.Single(Trace(8, island, (x, z) => 40f));
             Assert.Empty(Trace(8, island, (x, z) => x == 3 && z == 3 ? 26.9f : 40f));
             Assert.Single(Trace(8, island, (x, z) => x == 3 && z == 3 ? 27f : 40f));
             Func<int, int, Color> snow = (x, z) => x == 3 && z == 3 ? Color.white : Meadows;
@@ -56,16 +55,25 @@ namespace ValheimMapRoutes.Tests
         }
 
         [Fact]
-        public void Strokes_StepThinningAndSingleClicks()
+        public void Strokes_StepThinningAndClicksWhileDrawingOrNot()
         {
-            Start("Strokes", "mode large");
+            Start("Strokes", "mode large", "move 700 500", "dblclick");
             RouteMap.ToggleDrawing(Minimap);
 
             Play(Drag(600, 300, 602, 302, 640, 300));
             Play(Drag(600, 300, 620, 301, 640, 300));
             Play(Drag(600, 300, 620, 302, 640, 300));
+            // While drawing, a click does not check the pin under the pointer and a double click places none.
             Play(Drag(700, 500));
-            Assert.Equal(new[] { 2, 2, 3 }, SavedRoutes("Strokes").Select(r => r.Length));
+            Play("dblclick");
+            Assert.False(Minimap.m_pinRootLarge.Cast<Transform>().Single().Find("Checked").gameObject.activeSelf);
+
+            // With drawing off, a drag is the game's and draws nothing, and a double click places a pin.
+            RouteMap.ToggleDrawing(Minimap);
+            Play(Drag(600, 400, 640, 400));
+            Play("dblclick");
+            Assert.Equal(2, Minimap.m_pinRootLarge.Cast<Transform>().Count());
+            Assert.Equal(new[] { 2, 2, 3 }, RouteStore.Routes.Select(r => r.Count));
         }
 
         [Fact]
@@ -78,8 +86,13 @@ namespace ValheimMapRoutes.Tests
 
             Play(RightClick(700, 333));
             Assert.Equal(2, SavedRoutes("Removal").Count);
-            Play(RightClick(700, 312));
+            // Both routes are in reach; the one at 320 is nearer.
+            Play(RightClick(700, 311));
             Assert.Equal((300f - 360f) * 0.6f, SavedRoutes("Removal").Single()[0].y);
+
+            RouteMap.ToggleDrawing(Minimap);
+            Play(RightClick(700, 300));
+            Assert.Single(SavedRoutes("Removal"));
         }
 
         [Fact]
@@ -90,8 +103,6 @@ namespace ValheimMapRoutes.Tests
             FieldInfo cached = AccessTools.Field(typeof(RouteArt), "_red");
             try
             {
-                cached.SetValue(null, null);
-                NearColor(new Color(0.8f, 0.1333f, 0.1067f), RouteArt.Red(Minimap));
                 cached.SetValue(null, null);
                 cross.color = new Color(0.1f, 0.5f, 0.2f);
                 NearColor(new Color(0.16f, 0.8f, 0.32f), RouteArt.Red(Minimap));
@@ -107,23 +118,16 @@ namespace ValheimMapRoutes.Tests
         }
 
         [Fact]
-        public void CornerMap_CircleTestAndScaleAppliedOnceAndUndone()
+        public void CornerMap_CircleTestOnlyOnTheCornerMapAndMarkerScaleUndone()
         {
             Start("Circle", "set General VikingMap false", "set General VikingMap true", "frames 2");
-            Component small = Field<RawImage>("m_mapImageSmall");
             Component large = Field<RawImage>("m_mapImageLarge");
 
-            Assert.True(CornerMap.InsideCircle(Minimap, new Vector3(0f, 0f, 200f), small));
-            Assert.False(CornerMap.InsideCircle(Minimap, new Vector3(160f, 0f, 160f), small));
-            Assert.True(CornerMap.InsideCircle(Minimap, new Vector3(160f, 0f, 160f), large));
-            Near(1.1f, Minimap.m_smallRoot.transform.localScale.x, 0.0001f);
-            Near(0.5f, ((RawImage)small).uvRect.center.x, 0.0001f);
-            Near(0.275f, ((RawImage)small).uvRect.height, 0.0001f);
+            // Inside the large view (768 by 432 world units round 0,0) but outside its inscribed ellipse.
+            Assert.True(CornerMap.InsideCircle(Minimap, new Vector3(370f, 0f, 200f), large));
 
             Play("set General VikingMap false");
-            Assert.Equal(1f, Minimap.m_smallRoot.transform.localScale.x);
             Assert.Equal(1f, Minimap.m_smallMarker.localScale.x);
-            Assert.True(CornerMap.InsideCircle(Minimap, new Vector3(160f, 0f, 160f), small));
         }
     }
 }

@@ -7,7 +7,7 @@ using StbImageSharp;
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32, RFloat }
-    public enum FilterMode { Point, Bilinear }
+    public enum FilterMode { Bilinear }
     public enum RenderTextureFormat { ARGB32 }
     public enum RenderTextureReadWrite { sRGB }
     public enum CursorMode { Auto }

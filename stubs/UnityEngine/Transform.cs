@@ -1,4 +1,4 @@
-// Stands in for Unity's transforms (UnityEngine.CoreModule), with the UI's rect layout rule. Rotation is kept
+// Stands in for Unity's transforms (UnityEngine.CoreModule), with the UI's rect layout rule. Rotation is set
 // but left out of the geometry.
 using System.Collections;
 using System.Collections.Generic;
