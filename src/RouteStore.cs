@@ -70,10 +70,20 @@ namespace ValheimMapRoutes
                 foreach (string line in File.ReadAllLines(file))
                 {
                     List<Vector3> route = new List<Vector3>();
-                    foreach (string point in line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    // An unreadable line is skipped alone, so the routes after it are loaded and not lost at the
+                    // next save.
+                    try
                     {
-                        string[] xz = point.Split(',');
-                        route.Add(new Vector3(float.Parse(xz[0], CultureInfo.InvariantCulture), 0f, float.Parse(xz[1], CultureInfo.InvariantCulture)));
+                        foreach (string point in line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            string[] xz = point.Split(',');
+                            route.Add(new Vector3(float.Parse(xz[0], CultureInfo.InvariantCulture), 0f, float.Parse(xz[1], CultureInfo.InvariantCulture)));
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Plugin.Log.LogError($"Skipping the unreadable route \"{line}\" of {_world}: {e.Message}");
+                        continue;
                     }
                     if (route.Count > 0)
                     {

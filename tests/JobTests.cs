@@ -65,19 +65,20 @@ namespace ValheimMapRoutes.Tests
         public void DrawRoute_SavesItForItsWorldAndLoadsItBack()
         {
             Start("Draw", "mode large");
-            File.Delete(Path.Combine(RouteStore.Folder, "DrawOther.txt"));
+            // An unreadable line in the other world's file costs that line alone.
+            File.WriteAllLines(Path.Combine(RouteStore.Folder, "DrawOther.txt"), new[] { "1,2 3", "4,5 6,7" });
             ToggleQuill();
             Play(Drag(500, 300, 540, 300, 580, 340));
             Play(Drag(700, 500));
 
             Assert.Equal(new[] { new Vector2(-84f, -36f), new Vector2(-60f, -36f), new Vector2(-36f, -12f) }, SavedRoutes("Draw").Single());
             Play("world DrawOther world.png", "mode large");
-            Assert.Empty(RouteStore.Routes);
+            Assert.Equal(new[] { 5f, 7f }, RouteStore.Routes.Single().Select(p => p.z));
             Play(Drag(500, 400, 600, 400));
             Play("world Draw world.png", "mode large");
             Assert.Contains("Loaded 1 routes of Draw", Output.ToString());
             Assert.Equal(-36f, RouteStore.Routes.Single()[0].z);
-            Assert.Equal(24f, SavedRoutes("DrawOther").Single()[0].y);
+            Assert.Equal(new[] { 5f, 24f }, SavedRoutes("DrawOther").Select(r => r[0].y));
         }
 
         [Fact]
