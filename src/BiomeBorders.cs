@@ -92,13 +92,13 @@ namespace ValheimMapRoutes
     {
       // Needs a Refresh that returned true; until then _explored is null.
       var half = _size / 2;
-      var p = Mathf.FloorToInt(world.x / _pixelSize + half);
+      var x = Mathf.FloorToInt(world.x / _pixelSize + half);
       var z = Mathf.FloorToInt(world.z / _pixelSize + half);
-      if (p < 0 || z < 0 || p >= _size || z >= _size)
+      if (x < 0 || z < 0 || x >= _size || z >= _size)
       {
         return false;
       }
-      var i = z * _size + p;
+      var i = z * _size + x;
       return _explored[i] || (_exploredOthers != null && _exploredOthers[i]);
     }
 
@@ -196,11 +196,11 @@ namespace ValheimMapRoutes
     /// </summary>
     private static bool IsLand(Color32 color, float height, float water)
     {
-      var depth = UnityEngine.Mathf.Approximately(color.r, 255) &&
+      var white = UnityEngine.Mathf.Approximately(color.r, 255) &&
                   UnityEngine.Mathf.Approximately(color.g, 255) &&
                   UnityEngine.Mathf.Approximately(color.b, 255);
       // With water at 30, a white cell is land from 30 up and any other colour from 27 up.
-      return height >= (depth ? water : water - ShallowDepth);
+      return height >= (white ? water : water - ShallowDepth);
     }
 
     private static void Link(Dictionary<int, List<int>> links, int a, int b)

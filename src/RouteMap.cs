@@ -726,10 +726,10 @@ namespace ValheimMapRoutes
             if (Plugin.BiomeBordersEnabled.Value && BiomeBorders.Refresh(minimap))
             {
                 // Dashes and gaps scale with zoom by the same factor as the layer's dots.
-                float undo = BorderDots.Size / DotSize;
+                float scale = BorderDots.Size / DotSize;
                 // x is the dash length and y its thickness.
-                Vector2 dash = new Vector2(DashLength * undo, DashThickness * undo);
-                float period = (DashLength + DashGap) * undo;
+                Vector2 dash = new Vector2(DashLength * scale, DashThickness * scale);
+                float period = (DashLength + DashGap) * scale;
 
                 foreach (List<Vector3> line in BiomeBorders.Lines)
                 {
@@ -914,10 +914,10 @@ namespace ValheimMapRoutes
             }
 
             layer.Used++;
-            RectTransform image_rect = (RectTransform)image.transform;
-            image_rect.anchoredPosition = position;
+            RectTransform imageRect = (RectTransform)image.transform;
+            imageRect.anchoredPosition = position;
             // The size is reset every frame because the zoom scale changes.
-            image_rect.sizeDelta = new Vector2(layer.Size, layer.Size);
+            imageRect.sizeDelta = new Vector2(layer.Size, layer.Size);
 
             if (!image.gameObject.activeSelf)
             {
