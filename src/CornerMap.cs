@@ -396,11 +396,10 @@ namespace ValheimMapRoutes
             rim.pivot = _wrapper.pivot;
             rim.anchoredPosition = _wrapper.anchoredPosition;
             rim.sizeDelta = _wrapper.sizeDelta;
-            Behaviour rimImage = Ui.AddImage(_rim);
-            _rimImage = rimImage;
-            Ui.SetSprite(rimImage, Ring(), false);
-            Ui.SetColor(rimImage, RimColor);
-            Ui.SetRaycastTarget(rimImage, false);
+            _rimImage = Ui.AddImage(_rim);
+            Ui.SetSprite(_rimImage, Ring(), false);
+            Ui.SetColor(_rimImage, RimColor);
+            Ui.SetRaycastTarget(_rimImage, false);
             Component graphic = GraphicType == null ? null : _image.GetComponent(GraphicType);
             Material material = graphic == null ? null : MaterialProperty?.GetValue(graphic, null) as Material;
             if (material != null && !material.HasProperty("_Stencil"))

@@ -298,7 +298,7 @@ namespace ValheimMapRoutes
 
             // A press only starts a pan when it lands inside the map. The press point is kept for
             // RightDragged.
-            if (GetMouseButtonDown(1) && view.Pointer(out Vector2 pressed))
+            if (GetMouseButtonDown(1) && view.Pointer(out _))
             {
                 _rightHeld = true;
                 _rightPressedAt = pointer;
@@ -678,7 +678,7 @@ namespace ValheimMapRoutes
                         // Instantiate copies the vanilla button's serialized listeners. A fresh
                         // event of the same type carries none, so clicks no longer trigger the
                         // vanilla action.
-                        field.SetValue(component, (UnityEventBase)Activator.CreateInstance(field.FieldType));
+                        field.SetValue(component, Activator.CreateInstance(field.FieldType));
                     }
                 }
             }
